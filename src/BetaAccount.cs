@@ -195,3 +195,7 @@ public static class LocalProtectedFiles {
         return destination;
     }
 }
+
+public sealed class AccountRejected : Exception {
+    public AccountRejected(int code) : base("Сервис отклонил запрос (код " + code + ").") { }
+}
