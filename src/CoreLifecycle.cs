@@ -10,7 +10,6 @@ internal static class CoreLifecycle {
     /// true makes this process ignore the Ctrl event it sends to the shared console.
     /// </summary>
     private static readonly ConsoleHandler IgnoreSignal = _ => true;
-    private static ConsoleHandler eh;
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool AttachConsole(uint pid);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool FreeConsole();
     [DllImport("kernel32.dll", SetLastError = true)]
