@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -153,7 +154,7 @@ public sealed class BetaAccount {
         if (r["download_url"] == null || (r.ContainsKey("update_available") && !Convert.ToBoolean(r["update_available"]))) return "Установлена актуальная версия.";
         Uri uri = new Uri(Convert.ToString(r["download_url"])); if (uri.Scheme != "https") throw new IOException("Обновление требует HTTPS");
         // Exactly 64 hex characters are required, compared case-insensitively below.
-        string expected = Convert.ToString(r["sha256"]); if (expected.Length != 64 || System.Linq.Enumerable.Any(expected, c => !Uri.IsHexDigit(c))) throw new IOException("Нет контрольной суммы");
+        string expected = Convert.ToString(r["sha256"]); if (expected.Length != 64 || expected.Any(c => !Uri.IsHexDigit(c))) throw new IOException("Нет контрольной суммы");
         string dir = Path.Combine(root, "updates"); Directory.CreateDirectory(dir);
         string temp = Path.Combine(dir, Guid.NewGuid().ToString("N") + ".part");
         try {
@@ -191,7 +192,7 @@ public static class LocalProtectedFiles {
         try {
             // Listed files that are absent are skipped.
             foreach (string name in names) { string source = Path.Combine(folder, name); if (File.Exists(source)) { File.Move(source, Path.Combine(destination, name)); moved.Add(name); } }
-        } catch { foreach (string name in System.Linq.Enumerable.Reverse(moved)) File.Move(Path.Combine(destination, name), Path.Combine(folder, name)); throw; }
+        } catch { foreach (string name in Enumerable.Reverse(moved)) File.Move(Path.Combine(destination, name), Path.Combine(folder, name)); throw; }
         return destination;
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 internal static class CoreLifecycle {
@@ -24,7 +25,7 @@ internal static class CoreLifecycle {
     /// Polls every 100 ms. Exit is checked before readiness, so a dead core reports its exit code.
     /// The timeout is checked after readiness, so readiness found at the deadline still succeeds.
     /// </summary>
-    internal static async Task WaitReadyAsync(Process process, Func<bool> ready, System.Threading.CancellationToken token, Action<int> progress, int timeoutMs = 60000) {
+    internal static async Task WaitReadyAsync(Process process, Func<bool> ready, CancellationToken token, Action<int> progress, int timeoutMs = 60000) {
         var clock = Stopwatch.StartNew();
         while (true) {
             token.ThrowIfCancellationRequested();
