@@ -6,6 +6,9 @@ using System.Text;
 using System.Web.Script.Serialization;
 using Xunit;
 
+// Mono makes the user's data-protection key on first use; tests racing for it would each get a different key.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class AccountTests {
     internal static string NewRoot() {
         string root = Path.Combine(Path.GetTempPath(), "account-test-" + Guid.NewGuid().ToString("N"));
